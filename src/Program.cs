@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using WatiN.Core;
-using WatiN.Core.DialogHandlers;
 using System.Text.RegularExpressions;
 
 namespace DeltaRewardsSearchInF
