@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
@@ -41,9 +42,9 @@ namespace DeltaRewardsSearchInF
             var firstClass = askBool("First class? ");
 
             // Builds a month/day/year string from the calendar month and the cell's day text, e.g.
-            // March 2024 and "7" gives "3/7/2024", parsed with the current culture.
+            // March 2024 and "7" gives "3/7/2024", parsed as month/day/year whatever the culture.
             var parseDateFromCal = new Func<DateTime, String, DateTime>
-                (((month, day) => DateTime.Parse(((int)month.Month) + "/" + day + "/" + (int)month.Year)));
+                (((month, day) => DateTime.Parse(((int)month.Month) + "/" + day + "/" + (int)month.Year, CultureInfo.InvariantCulture)));
             // Twelve start dates: today for the current month, then the first of each following
             // month, e.g. from 15 Jan gives 15 Jan, 1 Feb, … 1 Dec.
             var dates = Enumerable.Range(0, 12)
@@ -86,12 +87,12 @@ namespace DeltaRewardsSearchInF
                             }
                             else return null;
                         }))
-                        .Where(entry => entry != null));
+                        .Where(entry => entry != null).ToList());
 
             // Each month starts a fresh search from the award home page, so one month's form state
             // never carries into the next.
             return dates.Select(date => {
-                var datestr = date.ToShortDateString();
+                var datestr = date.ToString("d", CultureInfo.InvariantCulture);
                 ie.GoTo("http://www.delta.com/awards/home.do?EventId=ENTER_APPLICATION");
                 ie.TextField("departureCity_0").Value = from;
                 ie.TextField("destinationCity_0").Value = dest;
@@ -138,8 +139,9 @@ namespace DeltaRewardsSearchInF
                     pdata = getPriceData(ie).ToList();
                     break;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Console.WriteLine("Search failed: " + e.Message);
                 }
             }
 
@@ -173,6 +175,7 @@ namespace DeltaRewardsSearchInF
                             stream.Write(i.Item2);
                             stream.WriteLine();
                         }
+                        stream.Close();
                     });
 
             // Zip pairs writers with data by position; both come from pdata, so the order matches.

@@ -1,7 +1,8 @@
 // Stand-in for WatiN.Core, which drives Internet Explorer through COM: no registry serves WatiN,
 // and there is no Internet Explorer here. It holds only the members that Program.cs calls and opens
 // no window: AngleSharp loads the pages and submits the forms over HTTP, through the proxy that the
-// standard http_proxy setting names. Each element keeps its page, so it stays readable later.
+// standard http_proxy setting names. As in a browser, a table's cells are looked up in the page shown
+// when they are read, and none can be read once the browser is closed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,14 +25,14 @@ namespace WatiN.Core
 
         private IElement find(String id)
         {
-            return document.GetElementById(id) ?? throw new InvalidOperationException("No element with id " + id);
+            return document?.GetElementById(id) ?? throw new InvalidOperationException("No element with id " + id);
         }
 
         public TextField TextField(String id) { return new TextField(find(id)); }
         public CheckBox CheckBox(String id) { return new CheckBox(find(id)); }
         public SelectList SelectList(String id) { return new SelectList(find(id)); }
         public Button Button(String id) { return new Button(find(id), this); }
-        public TableBody TableBody(String id) { return new TableBody(find(id)); }
+        public TableBody TableBody(String id) { return new TableBody(find(id), () => find(id)); }
 
         /// <summary>The page has already loaded, so a page without the text throws at once.</summary>
         public void WaitUntilContainsText(Regex regex, int seconds)
@@ -45,6 +46,7 @@ namespace WatiN.Core
         public void Close()
         {
             context.Dispose();
+            document = null;
         }
     }
 
@@ -98,9 +100,18 @@ namespace WatiN.Core
         }
     }
 
-    public class TableBody(IElement node) : Element(node)
+    public class TableBody(IElement node, Func<IElement> current) : Element(node)
     {
-        public IEnumerable<TableCell> TableCells => Node.QuerySelectorAll("td").Select(cell => new TableCell(cell));
+        public IEnumerable<TableCell> TableCells
+        {
+            get
+            {
+                foreach (var cell in current().QuerySelectorAll("td"))
+                {
+                    yield return new TableCell(cell);
+                }
+            }
+        }
     }
 
     public class TableCell(IElement node) : Element(node) { }
