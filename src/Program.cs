@@ -44,7 +44,7 @@ namespace DeltaRewardsSearchInF
             // Builds a month/day/year string from the calendar month and the cell's day text, e.g.
             // March 2024 and "7" gives "3/7/2024", parsed as month/day/year whatever the culture.
             var parseDateFromCal = new Func<DateTime, String, DateTime>
-                (((month, day) => DateTime.Parse(((int)month.Month) + "/" + day + "/" + (int)month.Year, CultureInfo.InvariantCulture)));
+                ((month, day) => DateTime.Parse(month.Month + "/" + day + "/" + month.Year, CultureInfo.InvariantCulture));
             // Twelve start dates: today for the current month, then the first of each following
             // month, e.g. from 15 Jan gives 15 Jan, 1 Feb, … 1 Dec.
             var dates = Enumerable.Range(0, 12)
@@ -154,7 +154,7 @@ namespace DeltaRewardsSearchInF
             // "2024-03-depart.csv"; First throws on an empty month.
             var filenames = pdata.Select(tup => {
                     var path = tup.Item1.First().Item1;
-                    var month = ((int)path.Year).ToString("00") + "-" + ((int)path.Month).ToString("00");
+                    var month = path.Year.ToString("00") + "-" + path.Month.ToString("00");
                     return Tuple.Create(
                         new Func<String, StreamWriter>
                             (filename => { var output = File.CreateText(filename); output.AutoFlush = true; return output; })
