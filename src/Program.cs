@@ -54,8 +54,7 @@ namespace DeltaRewardsSearchInF
                             case 0:
                                 return new DateTime[] { DateTime.Today };
                             default:
-                                var newdate = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(i);
-                                return new DateTime[] { newdate };
+                                return new DateTime[] { new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(i) };
                         }
                     });
             // Reads every calendar cell; an "na" div or a link with an empty price becomes "na",
@@ -63,8 +62,7 @@ namespace DeltaRewardsSearchInF
             var extractCalData =
                 new Func<DateTime, WatiN.Core.TableBody, IEnumerable<Tuple<DateTime, String>>>
                     ((month, table) => 
-                        table.TableCells.Select(new Func<TableCell, Tuple<DateTime, String>>
-                        (cell => {
+                        table.TableCells.Select(cell => {
                             // First throws if a cell has no children.
                             var v = cell.Children().First();
                             if ((v is Div) && string.Equals(((Div)v).ClassName, "na"))
@@ -86,7 +84,7 @@ namespace DeltaRewardsSearchInF
                                 }
                             }
                             else return null;
-                        }))
+                        })
                         .Where(entry => entry != null).ToList());
 
             // Each month starts a fresh search from the award home page, so one month's form state
