@@ -150,9 +150,9 @@ namespace DeltaRewardsSearchInF
 
             // File prefix comes from the first departure entry's date, e.g. 2024-03 gives
             // "2024-03-depart.csv"; First throws on an empty month.
-            var filenames = pdata.Select(tup => {
-                    var path = tup.Item1.First().Item1;
-                    var month = path.Year.ToString("00") + "-" + path.Month.ToString("00");
+            var writers = pdata.Select(tup => {
+                    var firstDate = tup.Item1.First().Item1;
+                    var month = firstDate.Year.ToString("00") + "-" + firstDate.Month.ToString("00");
                     return Tuple.Create(
                         new Func<String, StreamWriter>
                             (filename => { var output = File.CreateText(filename); output.AutoFlush = true; return output; })
@@ -177,7 +177,7 @@ namespace DeltaRewardsSearchInF
                     });
 
             // Zip pairs writers with data by position; both come from pdata, so the order matches.
-            foreach (var quad in filenames.Zip(pdata, (files, data) => Tuple.Create(files, data)))
+            foreach (var quad in writers.Zip(pdata, (files, data) => Tuple.Create(files, data)))
             {
                 displayAndSave(quad.Item1.Item1, quad.Item2.Item1);
                 displayAndSave(quad.Item1.Item2, quad.Item2.Item2);
